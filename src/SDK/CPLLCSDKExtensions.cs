@@ -1,0 +1,9 @@
+using Crestron.DeviceDrivers.SDK;
+
+namespace SOLNOTEC.SDK
+{
+}
+
+namespace SOLNOTEC.SDK.Platform
+{
+}
