@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -21,10 +22,320 @@ using Timer = System.Timers.Timer;
 
 namespace SOLNOTEC.BaseClass
 {
+	//  A device shown to the controller: identity, availability and a console callback.
+
+	public class SOLNOTECBaseDevice
+	{
+		public Action<string> onConsole;
+
+		public string ID { get; set; } = string.Empty;
+		public string Name { get; set; } = string.Empty;
+		public string Manufacturer { get; set; } = string.Empty;
+		public bool isAvailable { get; set; }
+	}
+
+	//  TX means off and RXTX means on; a relay starts off.
+
+	public enum SOLNOTECMoveState
+	{
+		TX,
+		RXTX
+	}
+
+	//  A 1 bit device, with an optional battery level.
+
+	public class SOLNOTECRelayDevice : SOLNOTECBaseDevice
+	{
+		public bool hasTransition { get; set; }
+		public bool isReadOnly { get; set; }
+		public bool isOn { get; set; }
+		public SOLNOTECMoveState state { get; set; }
+		public bool hasBatteryLevel { get; set; }
+		public long batteryLevel { get; set; }
+		public bool batteryLevelReported { get; set; }
+	}
+
+	//  A device reading temperature and humidity, each with its has-flag.
+
+	public class SOLNOTECSensorDevice : SOLNOTECBaseDevice
+	{
+		public bool hasTemperature { get; set; }
+		public double temperature { get; set; }
+		public bool hasHumidity { get; set; }
+		public double humidity { get; set; }
+	}
+
+	public class SOLNOTECWeatherAlert
+	{
+	}
+
+	public enum SOLNOTECWeatherSensorKind
+	{
+	}
+
+	//  A device that shows a list of buttons.
+
+	public class SOLNOTECListButtonsDevice : SOLNOTECBaseDevice
+	{
+	}
+
+	//  A relay seen as a light: sync copies the relay's identity, availability and state.
+
+	public class SOLNOTECRelayAsLight : SOLNOTECBaseDevice
+	{
+		private readonly SOLNOTECRelayDevice _relay;
+
+		public SOLNOTECRelayAsLight(SOLNOTECRelayDevice relay)
+		{
+			_relay = relay;
+		}
+
+		public bool isOn { get; private set; }
+
+		public void sync()
+		{
+			ID = _relay.ID;
+			Name = _relay.Name;
+			isAvailable = _relay.isAvailable;
+			isOn = _relay.isOn;
+		}
+	}
+
+	//  The controller side of a driver: its callbacks, address, link state and polling period.
+
+	public class SOLNOTECBaseActions : IDisposable
+	{
+		public Action<string> onConsole;
+		public Action<string, Exception> onException;
+		public Action<SOLNOTECBaseDevice> onAdd;
+		public Action<SOLNOTECBaseDevice> onUpdate;
+		public Action<string> onError;
+		public Action onInvalidIP;
+		public Action onBegin;
+		public Action onEnd;
+
+		public string Address { get; set; } = string.Empty;
+		public bool isLinked { get; set; }
+		public bool isOnline { get; set; }
+		public int pollingSeconds { get; set; } = 10;
+
+		public virtual void Dispose()
+		{
+		}
+	}
 }
 
 namespace SOLNOTEC.Support
 {
+	public enum SOLNOTECSnmpVersion
+	{
+		V1 = 0,
+		V2c = 1
+	}
+
+	//  One variable binding: the OID, the BER type tag and the value's raw bytes.
+
+	public class SOLNOTECSnmpValue
+	{
+		public SOLNOTECSnmpValue(string oid, byte type, byte[] raw)
+		{
+			Oid = oid;
+			Type = type;
+			Raw = raw;
+		}
+
+		public string Oid { get; private set; }
+		public byte Type { get; private set; }
+		public byte[] Raw { get; private set; }
+
+		/// <summary>
+		/// The value as text by its type: integer, octet string, OID, IP address and the unsigned
+		/// counter, gauge and time ticks types; any other type as hex.
+		/// </summary>
+		public string asString
+		{
+			get
+			{
+				switch (Type)
+				{
+					case 2: return SnmpCodec.DecodeInteger(Raw).ToString();
+					case 4: return Encoding.UTF8.GetString(Raw);
+					case 6: return SnmpCodec.DecodeOid(Raw);
+					case 64: return Raw.Length == 4 ? new IPAddress(Raw).ToString() : string.Empty;
+					case 65: case 66: case 67: case 70: return SnmpCodec.DecodeUnsigned(Raw).ToString();
+					default: return BitConverter.ToString(Raw);
+				}
+			}
+		}
+	}
+
+	//  Calls onTimedout every period, one call at a time. Failed doubles the period up to
+	//  backoffMaximum seconds, Succeeded restores it.
+
+	public class SOLNOTECPolling : IDisposable
+	{
+		public Action<string> onConsole;
+		public Action<string, Exception> onException;
+		public Action onTimedout;
+		public int backoffMaximum;
+		/// <summary>
+		/// A scheduling hint for the controller; off it the timer runs on the thread pool either way.
+		/// </summary>
+		public bool lowPriority = true;
+
+		private readonly Timer _timer = new Timer { AutoReset = false };
+		private readonly object _lock = new object();
+		private int _seconds;
+		private int _period;
+		private bool _disposed;
+
+		public void Start(int seconds)
+		{
+			onConsole?.Invoke("(polling) every " + seconds + "s");
+			_seconds = _period = Math.Max(1, seconds);
+			_timer.Elapsed += elapsed;
+			schedule();
+		}
+
+		public void Failed()
+		{
+			lock (_lock) { _period = Math.Min(_period * 2, Math.Max(_seconds, backoffMaximum)); }
+			onConsole?.Invoke("(polling) failed, next in " + _period + "s");
+		}
+
+		public void Succeeded()
+		{
+			lock (_lock) { _period = _seconds; }
+		}
+
+		private void elapsed(object sender, ElapsedEventArgs e)
+		{
+			try { onTimedout?.Invoke(); }
+			catch (Exception ex) { onException?.Invoke("(polling) onTimedout", ex); }
+			schedule();
+		}
+
+		private void schedule()
+		{
+			lock (_lock)
+			{
+				if (_disposed) { return; }
+				_timer.Interval = _period * 1000.0;
+				_timer.Start();
+			}
+		}
+
+		public void Dispose()
+		{
+			lock (_lock) { _disposed = true; _timer.Dispose(); }
+		}
+	}
+
+	//  A TCP client: Link connects within connectTimeout seconds, a reader thread hands each chunk
+	//  to onRx, and onDisconnected reports a peer that closed.
+
+	public class SOLNOTECTcp : IDisposable
+	{
+		public Action<string> onConsole;
+		public Action<string, Exception> onException;
+		public Action<byte[]> onRx;
+		public Action onDisconnected;
+		public bool traceRx;
+		public bool autoReconnect;
+		public int connectTimeout = 10;
+
+		private TcpClient _client;
+		private string _host;
+		private int _port;
+		private volatile bool _linked;
+		private volatile bool _connected;
+
+		public bool isConnected { get { return _connected; } }
+
+		/// <summary>
+		/// With wait the connection is made before returning and the result tells whether it was;
+		/// without it the connect goes on in the background.
+		/// </summary>
+		public bool Link(string host, int port, bool wait)
+		{
+			_host = host;
+			_port = port;
+			_linked = true;
+			if (!wait) { ThreadPool.QueueUserWorkItem(_ => connect()); return true; }
+			return connect();
+		}
+
+		private bool connect()
+		{
+			TcpClient client = new TcpClient();
+			try
+			{
+				if (!client.ConnectAsync(_host, _port).Wait(connectTimeout * 1000))
+				{
+					onConsole?.Invoke("(tcp) " + _host + ":" + _port + " timed out");
+					client.Close();
+					return false;
+				}
+			}
+			catch (Exception ex)
+			{
+				onConsole?.Invoke("(tcp) " + _host + ":" + _port + " " + ex.GetBaseException().Message);
+				client.Close();
+				return false;
+			}
+			_client = client;
+			_connected = true;
+			new Thread(() => receive(client)) { IsBackground = true }.Start();
+			return true;
+		}
+
+		private void receive(TcpClient client)
+		{
+			byte[] buffer = new byte[4096];
+			try
+			{
+				NetworkStream stream = client.GetStream();
+				int count;
+				while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+				{
+					byte[] data = new byte[count];
+					Buffer.BlockCopy(buffer, 0, data, 0, count);
+					if (traceRx) { onConsole?.Invoke("(tcp) rx " + Encoding.ASCII.GetString(data)); }
+					onRx?.Invoke(data);
+				}
+			}
+			catch (Exception ex) { if (_linked) { onConsole?.Invoke("(tcp) " + ex.GetBaseException().Message); } }
+			if (!_linked || client != _client) { return; }
+			_connected = false;
+			onDisconnected?.Invoke();
+			if (autoReconnect && _linked) { connect(); }
+		}
+
+		public bool TxSend(byte[] data)
+		{
+			try
+			{
+				if (!_connected) { return false; }
+				_client.GetStream().Write(data, 0, data.Length);
+				return true;
+			}
+			catch (Exception ex) { onException?.Invoke("(tcp) TxSend", ex); }
+			return false;
+		}
+
+		public void UnLink()
+		{
+			_linked = false;
+			_connected = false;
+			_client?.Close();
+			_client = null;
+		}
+
+		public void Dispose()
+		{
+			UnLink();
+		}
+	}
 }
 
 namespace SOLNOTEC.SDK
@@ -372,5 +683,41 @@ internal static partial class SnmpCodec
 		public static Func<string, ulong> arcParser;
 		public static Func<byte[], IEnumerable<byte>> flattener;
 		public static readonly LambdaCache Instance = new LambdaCache();
+
+		/// <summary>
+		/// The binding that names a v2 trap is snmpTrapOID.0 (RFC 3416).
+		/// </summary>
+		public bool IsTrapIdValue(SOLNOTEC.Support.SOLNOTECSnmpValue value)
+		{
+			return NormalizeOid(value.Oid) == "1.3.6.1.6.3.1.1.4.1.0";
+		}
+
+		public ulong ParseArc(string arc)
+		{
+			return ulong.Parse(arc, System.Globalization.CultureInfo.InvariantCulture);
+		}
+
+		public IEnumerable<byte> Flatten(byte[] part)
+		{
+			return part;
+		}
 	}
+}
+
+/// <summary>
+/// One decoded SNMP message; a v1 trap fills AgentAddress and TrapId in place of the request
+/// fields.
+/// </summary>
+internal sealed class SnmpMessage
+{
+	public SOLNOTEC.Support.SOLNOTECSnmpVersion Version;
+	public string Community;
+	public byte[] CommunityBytes;
+	public byte PduType;
+	public string AgentAddress;
+	public string TrapId;
+	public int RequestId;
+	public int ErrorStatus;
+	public int ErrorIndex;
+	public readonly List<SOLNOTEC.Support.SOLNOTECSnmpValue> Values = new List<SOLNOTEC.Support.SOLNOTECSnmpValue>();
 }
