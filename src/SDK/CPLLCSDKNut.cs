@@ -9,6 +9,7 @@
  */
 using Crestron.DeviceDrivers.SDK;
 using SOLNOTEC.BaseClass;
+using SOLNOTEC.Devices;
 using SOLNOTEC.SDK;
 using SOLNOTEC.SDK.API;
 using SOLNOTEC.SDK.Device;
@@ -29,6 +30,67 @@ using Crestron.RAD.DeviceTypes.System;
 
 namespace SOLNOTEC.SDK
 {
+	/// <summary>
+	/// The NUT driver that the host creates: Start links a SOLNOTECNut to the server, and each
+	/// sensor it adds is shown as a light on a platform of its own, kept in step on each update.
+	/// Dispose ends the monitor and takes the lights off the host.
+	/// </summary>
+	public class CPLLCSDKNut : IDisposable
+	{
+		public Action<string> onConsole;
+		public Action<string, Exception> onException;
+
+		private readonly SOLNOTECNut _nut = new SOLNOTECNut();
+		private readonly Dictionary<string, RelayLightController> _lights = new Dictionary<string, RelayLightController>();
+
+		/// <summary>
+		/// The platform of each sensor shown, by sensor ID.
+		/// </summary>
+		public readonly Dictionary<string, CPLLCSDKPlatformExtension> Platforms = new Dictionary<string, CPLLCSDKPlatformExtension>();
+
+		public bool Start(string host, int port = 0, string upsName = "")
+		{
+			_nut.onException = onException;
+			_nut.onError = message => onConsole?.Invoke("(nut) error " + message);
+			_nut.onInvalidIP = () => onConsole?.Invoke("(nut) invalid address " + host);
+			_nut.onAdd = add;
+			_nut.onUpdate = update;
+			_nut.setConsole(onConsole);
+			return _nut.Link(host, port, upsName);
+		}
+
+		private void add(SOLNOTECBaseDevice device)
+		{
+			lock (_lights)
+			{
+				if (!(device is SOLNOTECRelayDevice relay) || _lights.ContainsKey(relay.ID)) { return; }
+				CPLLCSDKPlatformExtension platform = new CPLLCSDKPlatformExtension();
+				RelayLightController light = new RelayLightController(platform, relay);
+				light.SetHandlers(onConsole, onException);
+				Platforms[relay.ID] = platform;
+				_lights[relay.ID] = light;
+				light.SetActive(true);
+			}
+		}
+
+		private void update(SOLNOTECBaseDevice device)
+		{
+			lock (_lights)
+			{
+				if (_lights.TryGetValue(device.ID, out RelayLightController light)) { light.Sync(); }
+			}
+		}
+
+		public void Dispose()
+		{
+			_nut.Dispose();
+			lock (_lights)
+			{
+				foreach (RelayLightController light in _lights.Values) { light.SetActive(false); light.Dispose(); }
+				_lights.Clear();
+			}
+		}
+	}
 }
 
 namespace SOLNOTEC.SDK.Platform
@@ -594,5 +656,15 @@ internal sealed partial class RelayLightController : IDisposable
 		public static Func<string, bool> propertyKeyFilter;
 		public static Func<string, bool> actionKeyFilter;
 		public static readonly PredicateCache Instance = new PredicateCache();
+
+		public bool IsLightPropertyKey(string key)
+		{
+			return key.StartsWith(CPLLCSDKDeviceLight.cPrefix, StringComparison.Ordinal);
+		}
+
+		public bool IsLightActionKey(string key)
+		{
+			return key.StartsWith(CPLLCSDKDeviceLight.cPrefix, StringComparison.Ordinal);
+		}
 	}
 }
