@@ -664,7 +664,7 @@ internal sealed partial class RelayLightController : IDisposable
 
 		public bool IsLightActionKey(string key)
 		{
-			return key.StartsWith(CPLLCSDKDeviceLight.cPrefix, StringComparison.Ordinal);
+			return IsLightPropertyKey(key);
 		}
 	}
 }

@@ -117,7 +117,13 @@ namespace SOLNOTEC.Support
 
         public void Start()
         {
-            lock (_lock) { _started = true; }
+            lock (_lock)
+            {
+                // A folder that can't be made shows later, when Log hands its lines to displayMessage.
+                try { SOLNOTECFile.EnsureDirectory(SOLNOTECLicensePaths.cDebug); }
+                catch (Exception) { }
+                _started = true;
+            }
         }
 
         public void Stop()
@@ -132,7 +138,6 @@ namespace SOLNOTEC.Support
                 if (!_started) { return; }
                 try
                 {
-                    SOLNOTECFile.EnsureDirectory(SOLNOTECLicensePaths.cDebug);
                     File.AppendAllText(cFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + message + Environment.NewLine);
                 }
                 catch (Exception) { displayMessage?.Invoke(message); }
