@@ -51,6 +51,7 @@ public class NutTests
     public void Status_flags_set_the_sensors_and_an_unchanged_poll_returns_none()
     {
         var ups = new NutUps(new SOLNOTECNut(), "ups1");
+        Assert.DoesNotContain("onbattery", ups.BatteryLow.ID.ToLowerInvariant());
 
         var changed = ups.Refresh(Vars("ups.status", "OB LB", "battery.charge", "40"), "Rack", 5);
         Assert.Equal(new[] { ups.OnBattery, ups.BatteryLow }, changed);

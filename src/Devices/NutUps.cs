@@ -49,7 +49,7 @@ namespace SOLNOTEC.Devices {
             // A null name becomes empty, so Name and the sensor ids are never null.
             _name       = name ?? string.Empty;
 
-            string prefix = "NutUps." + etc(controller.Address) + ".OnBattery." + etc(Name);
+            string prefix = "NutUps." + etc(controller.Address) + "." + etc(Name);
             _onBattery    = new NutSensor(this, prefix + ".onBattery",   Name + " onBattery");
             _batteryLow   = new NutSensor(this, prefix + ".batteryLow",  Name + " batteryLow");
         }
