@@ -83,10 +83,10 @@ namespace SOLNOTEC.Support
 
         public void Start()
         {
-            _polling = new SOLNOTECPolling() { onException = onException, onTimedout = check };
-            _polling.Start(1);
             _isSet = SOLNOTECFile.Exists(_folder, _name);
             onChanged?.Invoke(_isSet);
+            _polling = new SOLNOTECPolling() { onException = onException, onTimedout = check };
+            _polling.Start(1);
         }
 
         private void check()
