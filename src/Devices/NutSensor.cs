@@ -28,23 +28,23 @@ namespace SOLNOTEC.Devices
     private NutUps _ups;
     public NutUps Ups { get { return _ups; } }
 
-    private void attach(NutUps d) { _ups = d; }
+    private void attach(NutUps ups) { _ups = ups; }
 
     /// <summary>
     /// Returns true only if the on state has changed. RXTX means on and TX means off, and it is
     /// reset on every call.
     /// </summary>
-    internal bool SetPowerState(bool d)
+    internal bool SetPowerState(bool on)
     {
-      onConsole?.Invoke(ID + ".setState(" + d + ")");
+      onConsole?.Invoke(ID + ".setState(" + on + ")");
 
-      bool f = isOn != d;
+      bool changed = isOn != on;
 
-      isOn = d;
+      isOn = on;
 
-      state = d ? SOLNOTECMoveState.RXTX : SOLNOTECMoveState.TX;
+      state = on ? SOLNOTECMoveState.RXTX : SOLNOTECMoveState.TX;
 
-      return f;
+      return changed;
     }
   }
 

@@ -49,7 +49,7 @@ namespace SOLNOTEC.Devices {
             // A null name becomes empty, so Name and the sensor ids are never null.
             _name       = name ?? string.Empty;
 
-            string prefix = "NutUps." + etc(controller.Address) + "." + etc(Name);
+            string prefix = "NutUps." + slug(controller.Address) + "." + slug(Name);
             _onBattery    = new NutSensor(this, prefix + ".onBattery",   Name + " onBattery");
             _batteryLow   = new NutSensor(this, prefix + ".batteryLow",  Name + " batteryLow");
         }
@@ -261,7 +261,7 @@ namespace SOLNOTEC.Devices {
             return double.TryParse(getValue(name), NumberStyles.Float, CultureInfo.InvariantCulture, out val) ? val : 0;
         }
 
-        private static string etc(string value) {
+        private static string slug(string value) {
             //  --- Dà minuscolo e sostituisce tutto ciò che non sia [a-z0-9] con i trattini ---
             return new string((value ?? string.Empty).ToLowerInvariant().Select(delegate(char c) {
                 // The text is lowercased first so that letters survive; every other character,

@@ -109,7 +109,7 @@ namespace SOLNOTEC.Devices
       if (_poller != null) { _poller.onConsole = console; }
 
       // Units created later get the console in commit, through onConsole.
-      foreach (NutUps d in Ups.Values) { d.AttachConsole(console); }
+      foreach (NutUps ups in Ups.Values) { ups.AttachConsole(console); }
     }
 
     public bool Link(string host, int port = 0, string upsName = "")
@@ -213,7 +213,7 @@ namespace SOLNOTEC.Devices
 
     //  A poll pass, reporting its outcome to the given polling job.
 
-    private void pollingUpdate(SOLNOTECPolling p)
+    private void pollingUpdate(SOLNOTECPolling poller)
     {
       onConsole?.Invoke("(pollingUpdate) -> ()");
 
@@ -223,7 +223,7 @@ namespace SOLNOTEC.Devices
       {
         //  And we have a polling job, tell it that it succeeded.
 
-        if (p != null) { p.Succeeded(); }
+        if (poller != null) { poller.Succeeded(); }
       }
 
       //  Else the query failed.
@@ -233,7 +233,7 @@ namespace SOLNOTEC.Devices
       {
         //  And we have a polling job, tell it that it failed.
 
-        if (p != null) { p.Failed(); }
+        if (poller != null) { poller.Failed(); }
       }
     }
 
@@ -487,7 +487,7 @@ namespace SOLNOTEC.Devices
 
         //  Any previously enumerated UPS that is missing from this pass is taken offline the same way.
 
-        foreach (NutUps a in _ups.Values.Where(q => !upsData.ContainsKey(q.Name))) { devices.AddRange(a.ApplyAvailability(false)); }
+        foreach (NutUps missing in _ups.Values.Where(q => !upsData.ContainsKey(q.Name))) { devices.AddRange(missing.ApplyAvailability(false)); }
       }
 
       //  If we successfully got the UPS list, then this SOLNOTECNut is marked as being online.
@@ -500,21 +500,21 @@ namespace SOLNOTEC.Devices
 
       //  Notify the controller of all the NEW UPSes.
 
-      foreach (NutUps c in addedUps)
+      foreach (NutUps added in addedUps)
       {
         // Each new UPS is announced through its two sensor devices, and this happens before any
         // onUpdate for them.
-        onAdd?.Invoke(c.OnBattery);
-        onAdd?.Invoke(c.BatteryLow);
+        onAdd?.Invoke(added.OnBattery);
+        onAdd?.Invoke(added.BatteryLow);
       }
 
       //  Notify the controller of each changed device once.
 
-      foreach (SOLNOTECBaseDevice m in devices.Distinct().Where(q => q != null)) { onUpdate?.Invoke(m); }
+      foreach (SOLNOTECBaseDevice device in devices.Distinct().Where(q => q != null)) { onUpdate?.Invoke(device); }
 
       //  Notify anyone interested of the UPSes whose status was returned.
 
-      foreach (NutUps n in reported) { onStatus?.Invoke(n); }
+      foreach (NutUps status in reported) { onStatus?.Invoke(status); }
 
       //  True if we returned at least one UPS status.
 
@@ -531,14 +531,14 @@ namespace SOLNOTEC.Devices
 
       isOnline = false;
 
-      List<SOLNOTECBaseDevice> d = new List<SOLNOTECBaseDevice>();
+      List<SOLNOTECBaseDevice> devices = new List<SOLNOTECBaseDevice>();
 
       lock (_upsLock)
       {
-        foreach (NutUps c in _ups.Values) { d.AddRange(c.ApplyAvailability(false)); }
+        foreach (NutUps ups in _ups.Values) { devices.AddRange(ups.ApplyAvailability(false)); }
       }
 
-      foreach (SOLNOTECBaseDevice e in d) { onUpdate?.Invoke(e); }
+      foreach (SOLNOTECBaseDevice device in devices) { onUpdate?.Invoke(device); }
     }
 
     #endregion
