@@ -20,16 +20,16 @@ namespace SOLNOTEC.SDK.Device
 
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"SOLNOTECListButtonsDevice:{bep().Name} newListInterlock {item},{number})");
+            onConsole?.Invoke($"SOLNOTECListButtonsDevice:{getDevice().Name} newListInterlock {item},{number})");
             // The item label and count are passed through unchanged, with the owner's cover type.
-            return new CPLLCSDKExtensionUIListInterlock(eve(), evf().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIListInterlock(getProperties(), getOwner().coverType, 100, item, number);
         }
 
         public string Current => (_list as CPLLCSDKExtensionUIListInterlock)?.Current??  string.Empty;
 
         public void setMode(string mode)
         {
-            onConsole?.Invoke($"SOLNOTECListButtonsDevice:{bep().Name} set Mode {mode}");
+            onConsole?.Invoke($"SOLNOTECListButtonsDevice:{getDevice().Name} set Mode {mode}");
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }

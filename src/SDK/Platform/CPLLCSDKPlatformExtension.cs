@@ -106,17 +106,17 @@ namespace SOLNOTEC.SDK.Device
             _list = newList(item, number);
         }
 
-        protected SOLNOTECListButtonsDevice bep() { return _device; }
+        protected SOLNOTECListButtonsDevice getDevice() { return _device; }
 
         //  Where the list is published.
 
-        protected IDictionary<string, object> eve() { return _owner.Properties; }
+        protected IDictionary<string, object> getProperties() { return _owner.Properties; }
 
-        protected ICPLLCOwner evf() { return _owner; }
+        protected ICPLLCOwner getOwner() { return _owner; }
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(eve(), evf().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIButtonList(getProperties(), getOwner().coverType, 100, item, number);
         }
     }
 }
