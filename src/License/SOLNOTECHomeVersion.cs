@@ -70,9 +70,9 @@ namespace SOLNOTEC.License {
             if (onConsole != null) onConsole(string.Format("start {0} try", _failures));
             try {
                 string resp     = string.Empty;
-                bool   was      = CrestronConsole.SendControlSystemCommand(ResourceStrings.lq(-298937941), ref resp);
+                bool   sent     = CrestronConsole.SendControlSystemCommand(ResourceStrings.lq(-298937941), ref resp);
                 Match  match    = _parseVersion(resp);
-                if (onConsole != null) onConsole(string.Format("console_system_version, send cc {0}, match {1}", was, match.Success));
+                if (onConsole != null) onConsole(string.Format("console_system_version, send cc {0}, match {1}", sent, match.Success));
                 // Leaving _version empty means the next call tries again, within the failure
                 // limit.
                 if (!match.Success) return;                         // risposta non riconosciuta, da rifare
