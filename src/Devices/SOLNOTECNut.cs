@@ -422,7 +422,7 @@ namespace SOLNOTEC.Devices
               else { _lastError = name + " - returned a malformed variable list"; upsVariables[name] = null; }
             }
           }
-          finally { if (client != null) { ((IDisposable)client).Dispose(); } }
+          finally { if (client != null) { client.Dispose(); } }
 
           //  Commit - apply the gathered data to the UPSes.
 

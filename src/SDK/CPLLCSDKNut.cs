@@ -625,7 +625,7 @@ internal sealed partial class RelayLightController : IDisposable
 			{
 				platform.Actions.Remove(key);
 			}
-			((Crestron.DeviceDrivers.SDK.EntityModel.BaseDriverEntity)platform.Entity).RaiseDefinitionChangedEvent();
+			platform.Entity.RaiseDefinitionChangedEvent();
 		}
 	}
 
